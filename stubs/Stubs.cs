@@ -91,7 +91,8 @@ namespace Stubs
 
     public class RecordData
     {
-        [XmlAttribute] public string SiteCode, Ssn, Level;
+        // Site: the site number the record answers for, where NUMI sends another site code.
+        [XmlAttribute] public string Site, SiteCode, Ssn, Level;
         [XmlAttribute] public DateTime Date;
     }
 }
@@ -169,7 +170,7 @@ namespace BMS.ServicesWrapper.BMService
     {
         public ExchangeItem GetLevelOfCareBySite(ExchangeAuthentication auth, string sites)
         {
-            ExchangeLevelOfCare[] found = StubData.Current.Records.Where(r => sites.Split(',').Contains(r.SiteCode)).Select(r => new ExchangeLevelOfCare
+            ExchangeLevelOfCare[] found = StubData.Current.Records.Where(r => sites.Split(',').Contains(r.Site ?? r.SiteCode)).Select(r => new ExchangeLevelOfCare
             {
                 SiteCode = r.SiteCode,
                 PatientSsn = r.Ssn,
