@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using InfoWorld.HL7.ITS;
 
 namespace BMS.Schedulers
@@ -21,7 +20,7 @@ namespace BMS.Schedulers
 
         public void Run()
         {
-            foreach (BaseCommand command in Commands.ToList())
+            foreach (BaseCommand command in Commands)
                 command.Run(this);
         }
     }
@@ -56,7 +55,7 @@ namespace BMS.Schedulers.Managers
 
         public void RunAll()
         {
-            foreach (Scheduler scheduler in schedulers.Values.ToList())
+            foreach (Scheduler scheduler in schedulers.Values)
                 scheduler.Run();
         }
     }
