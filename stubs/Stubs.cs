@@ -170,7 +170,8 @@ namespace BMS.ServicesWrapper.BMService
     {
         public ExchangeItem GetLevelOfCareBySite(ExchangeAuthentication auth, string sites)
         {
-            ExchangeLevelOfCare[] found = StubData.Current.Records.Where(r => sites.Split(',').Contains(r.Site ?? r.SiteCode)).Select(r => new ExchangeLevelOfCare
+            string[] asked = sites.Split(',');
+            ExchangeLevelOfCare[] found = StubData.Current.Records.Where(r => asked.Contains(r.Site ?? r.SiteCode)).Select(r => new ExchangeLevelOfCare
             {
                 SiteCode = r.SiteCode,
                 PatientSsn = r.Ssn,
