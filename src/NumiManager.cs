@@ -31,7 +31,7 @@ namespace BMS.Numi
             // Starting twice is rejected so commands are not registered a second time; Stop on a
             // stopped manager does nothing.
             if (isStarted)
-                throw new InvalidOperationException(); ;
+                throw new InvalidOperationException();
             isStarted = true;
             RefreshCommands();
         }
@@ -202,7 +202,7 @@ namespace BMS.Numi
             LevelOfCareData item = new LevelOfCareData();
 
             item.AssignmentDate = obj.AssignmentDate;
-            item.LevelOfCare = obj.LevelOfCare.HasValue ? obj.LevelOfCare.Value.ToString() : null  ;
+            item.LevelOfCare = obj.LevelOfCare.HasValue ? obj.LevelOfCare.Value.ToString() : null;
             Patient patient = EISFactory.InstanceWindows.GetPatientBySsn(new HL7DT.ITS.II("SSN", GetSsn(obj.PatientSsn)), null);
             item.PatientId = patient != null ? patient.Id : null;
             item.WardsId = wards;
