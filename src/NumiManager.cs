@@ -92,7 +92,7 @@ namespace BMS.Numi
                 int count = 0;
                 var dic = new Dictionary<string, ExchangeItem>();
                 TimeZoneInfo infoTo = null;
-                BMS.Facade.Data.VistASettings vistaSettings = null;
+                VistASettings vistaSettings = null;
                 // Generate a dictionary consisting of sites and their corresponding nursing units.
                 foreach (VistaSite site in vistASites)
                 {
