@@ -175,7 +175,7 @@ namespace BMS.ServicesWrapper.BMService
             {
                 SiteCode = r.SiteCode,
                 PatientSsn = r.Ssn,
-                LevelOfCare = r.Level == null ? (int?)null : int.Parse(r.Level),
+                LevelOfCare = r.Level == null ? null : int.Parse(r.Level),
                 AssignmentDate = r.Date.ToUniversalTime()
             }).ToArray();
             return new ExchangeItem { LevelOfCareArray = found, Message = found.Length == 0 ? StubData.Current.Message : null };
