@@ -37,8 +37,6 @@ namespace BMS.Facade.Data
     }
 }
 
-namespace BMS.Facade.Extensions { }
-
 namespace BMS.DataContracts
 {
     public class LevelOfCareData
